@@ -106,8 +106,9 @@ namespace SetThinkTouchPad
             catch (System.Exception ex)
             {
                 // Failures become the returned string, so callers cannot tell an error text from a
-                // plugin response.
+                // plugin response; the exit code tells the calling process.
                 result = ex.Message;
+                Environment.ExitCode = 1;
             }
 
 
@@ -146,6 +147,7 @@ namespace SetThinkTouchPad
             catch (System.Exception ex)
             {
                 response = ex.Message;
+                Environment.ExitCode = 1;
             }
 
             return response;
@@ -174,6 +176,7 @@ namespace SetThinkTouchPad
             catch (System.Exception ex)
             {
                 response = ex.Message;
+                Environment.ExitCode = 1;
             }
 
             return response;

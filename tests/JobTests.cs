@@ -70,9 +70,25 @@ namespace SetThinkTouchPad.Tests
         }
 
         [Fact]
-        public void SupportWithNoWaitingProcessEndsCleanly()
+        public void SupportOrStateWithNoWaitingProcessFails()
         {
-            Assert.Equal(0, Program("Support"));
+            Assert.NotEqual(0, Program("Support"));
+            Assert.NotEqual(0, Program("State"));
+        }
+
+        [Fact]
+        public void JobWithNoPlugInFails()
+        {
+            string plugin = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/Lenovo/ImController/Plugins/ThinkTouchPadPlugin/x64/ThinkTouchPadPlugin.dll";
+            File.Move(plugin, plugin + ".off");
+            try
+            {
+                Assert.NotEqual(0, Program("False"));
+            }
+            finally
+            {
+                File.Move(plugin + ".off", plugin);
+            }
         }
     }
 }
