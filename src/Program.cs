@@ -77,9 +77,9 @@ namespace SetThinkTouchPad
 
             try
             {
-                Assembly ass = Assembly.LoadFrom(thinkTouchPadPluginPath);
+                Assembly assembly = Assembly.LoadFrom(thinkTouchPadPluginPath);
 
-                foreach (Type t in ass.GetTypes())
+                foreach (Type t in assembly.GetTypes())
                 {
                     if (t.Name == "PluginEntry") 
                     {
