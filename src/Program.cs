@@ -188,19 +188,19 @@ namespace SetThinkTouchPad
             if (args.Length > 0)
             {
                 // Matching is case-insensitive; unknown arguments or no argument do nothing.
-                if (string.Compare(args[0].ToString(), "False", true) == 0)
+                if (string.Compare(args[0], "False", true) == 0)
                 {
                     SetTouchPadSettings(0);
                 }
-                else if (string.Compare(args[0].ToString(), "True", true) == 0)
+                else if (string.Compare(args[0], "True", true) == 0)
                 {
                     SetTouchPadSettings(1);
                 }
-                else if (string.Compare(args[0].ToString(), "Support", true) == 0)
+                else if (string.Compare(args[0], "Support", true) == 0)
                 {
                     GetSupportStatus();
                 }
-                else if (string.Compare(args[0].ToString(), "State", true) == 0)
+                else if (string.Compare(args[0], "State", true) == 0)
                 {
                     GetTouchPadStatus();
                 }
